@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace JLog_Converter
@@ -110,7 +111,7 @@ namespace JLog_Converter
                     String signal_name = current_module + "-" + sub_strings[1];
 
                     // Get signal value.
-                    float signal_value = float.Parse(sub_strings[2]);
+                    float signal_value = float.Parse(sub_strings[2], CultureInfo.InvariantCulture);
 
                     // Look to see if we already have a record for our signal.
                     int i;
@@ -167,9 +168,9 @@ namespace JLog_Converter
                 {
                     if (index < s.entries.Count)
                     {
-                        signal_row = signal_row + (((float)s.entries[index].timestamp) / 1000).ToString();
+                        signal_row = signal_row + (((float)s.entries[index].timestamp) / 1000).ToString(CultureInfo.InvariantCulture);
                         signal_row = signal_row + ",";
-                        signal_row = signal_row + s.entries[index].value.ToString();
+                        signal_row = signal_row + s.entries[index].value.ToString(CultureInfo.InvariantCulture);
                         signal_row = signal_row + ",,";
                         
                         rows_exhausted = true;

@@ -21,7 +21,9 @@ namespace JLog_Converter.Tests
         //-----------------------------------------------------------------------------
         // Name:    run_converter
         // Purpose: Run the built converter as its users do, in a process of its own,
-        //          and return its exit code with what it printed.
+        //          and return its exit code with what it printed. It runs under a
+        //          locale whose decimal separator is a comma, which must not change
+        //          how numbers are read or written.
         //-----------------------------------------------------------------------------
         private static (int exit_code, string output, string error) run_converter(params string[] args)
         {
@@ -31,6 +33,7 @@ namespace JLog_Converter.Tests
             {
                 start_info.ArgumentList.Add(arg);
             }
+            start_info.Environment["LC_ALL"] = "de_DE.UTF-8";
             start_info.RedirectStandardOutput = true;
             start_info.RedirectStandardError = true;
 
