@@ -158,11 +158,11 @@ namespace JLog_Converter
             output_file.WriteLine(header_row);
 
             // Queue signal rows.
-            bool rows_exhausted = true;
+            bool rows_remaining = true;
             int index = 0;
-            while (rows_exhausted)
+            while (rows_remaining)
             {
-                rows_exhausted = false;
+                rows_remaining = false;
                 String signal_row = "";
                 foreach (Signal_T s in signal_list)
                 {
@@ -173,7 +173,7 @@ namespace JLog_Converter
                         signal_row = signal_row + s.entries[index].value.ToString(CultureInfo.InvariantCulture);
                         signal_row = signal_row + ",,";
                         
-                        rows_exhausted = true;
+                        rows_remaining = true;
                     }
                     else
                     {
